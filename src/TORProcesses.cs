@@ -24,7 +24,7 @@ namespace TorControl
         /// Returns the caller's public address as plain text. Fetched through a proxy, that is the
         /// proxy's exit address.
         /// </summary>
-        string externalIPService = "https://api.ipify.org";
+        string externalIPService = System.Configuration.ConfigurationManager.AppSettings["ExternalIPService"] ?? "https://api.ipify.org";
         /// <summary>
         /// Matched as a substring of Tor's latest output line.
         /// </summary>
