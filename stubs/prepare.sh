@@ -6,11 +6,10 @@ set -euo pipefail
 cd "$(dirname "$0")"
 STUB_PORT=${STUB_PORT:-8500}
 mkdir -p site build
-if ! ls site/tor-*.zip >/dev/null 2>&1; then
-  dotnet publish tor -c Release -o build/tor --nologo -v q
-  version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' tor/tor.csproj)
-  (cd build/tor && zip -q "../../site/tor-$version.zip" tor tor.dll tor.runtimeconfig.json tor.deps.json)
-fi
+dotnet publish tor -c Release -o build/tor --nologo -v q
+version=$(sed -n 's:.*<Version>\(.*\)</Version>.*:\1:p' tor/tor.csproj)
+rm -f site/tor-*.zip
+(cd build/tor && zip -q "../../site/tor-$version.zip" tor tor.dll tor.runtimeconfig.json tor.deps.json)
 if ! ls site/privoxy-*.zip >/dev/null 2>&1; then
   (cd build && rm -f privoxy_*.deb && apt-get download privoxy >/dev/null 2>&1 && dpkg-deb -x privoxy_*.deb privoxy)
   version=$(dpkg-deb -f build/privoxy_*.deb Version | sed 's/-[^-]*$//')

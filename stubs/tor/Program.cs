@@ -3,8 +3,10 @@
 // "Bootstrapped 100% (done): Done", serves SOCKS5 on SocksPort (no auth, CONNECT), connecting out
 // from its current exit address (one of 127.0.0.0/8 other than 127.0.0.1), and serves the control
 // port (AUTHENTICATE, SIGNAL NEWNYM, QUIT). Host names ending in ".localhost" are taken as
-// 127.0.0.1. TOR_STUB_EXITS sets how many exit addresses it draws from (default 250),
-// TOR_STUB_STEP_MS the pause before each bootstrap line (default 300).
+// 127.0.0.1. TOR_STUB_EXITS sets how many exit addresses it draws from (default 250); the first
+// is the SocksPort's place in them, so proxies three ports apart share it when there are three.
+// NEWNYM draws another at random. TOR_STUB_STEP_MS sets the pause before each bootstrap line
+// (default 300).
 using System;
 using System.Globalization;
 using System.IO;
@@ -20,7 +22,7 @@ static class Program
     static readonly Random random = new Random();
     static readonly object exitLock = new object();
     static int exitCount;
-    static int exitIndex = -1;
+    static int exitIndex;
 
     static int Main(string[] args)
     {
@@ -43,10 +45,11 @@ static class Program
         {
             Directory.CreateDirectory(data);
         }
-        NewExit();
+        exitIndex = Port(config["SocksPort"]) % exitCount;
+        Notice($"New circuits exit from {Exit(exitIndex)}");
         foreach (var (key, handler) in new (string, Func<TcpClient, Task>)[] { ("SocksPort", Socks), ("ControlPort", Control) })
         {
-            var listener = new TcpListener(IPAddress.Loopback, int.Parse(config[key].Split(':').Last()));
+            var listener = new TcpListener(IPAddress.Loopback, Port(config[key]));
             listener.Start();
             Notice($"Opened {key} listener on {listener.LocalEndpoint}");
             _ = Serve(listener, handler);
@@ -62,6 +65,8 @@ static class Program
         Thread.Sleep(Timeout.Infinite);
         return 0;
     }
+
+    static int Port(string value) => int.Parse(value.Split(':').Last());
 
     static void Notice(string text)
     {
