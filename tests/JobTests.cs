@@ -83,6 +83,7 @@ namespace tests
                     Assert.Equal(new[] { 9118, 9121 }, entries.Select(p => p.Port));
                     Assert.All(entries, p => Assert.Equal(Status.Success, p.Status));
                     Assert.NotEqual(entries[0].ExternalIP, entries[1].ExternalIP);
+                    Assert.All(entries, p => Assert.Contains(p.ExternalIP, new[] { "127.0.0.2", "127.0.0.3", "127.0.0.4" }));
                     Assert.All(entries, p => Assert.Equal(p.ExternalIP, App.GetThrough(p.Port)));
                 }
             }
@@ -99,6 +100,7 @@ namespace tests
             {
                 var entry = app.Add(9218).Single();
                 string before = entry.ExternalIP;
+                App.WaitUntil(() => App.Run(() => app.Form.btSwitch.Enabled));
                 app.Do(() => app.Form.btSwitch.PerformClick());
                 App.WaitUntil(() => entry.Status == Status.Success && entry.ExternalIP != before);
                 Assert.Equal(entry.ExternalIP, App.GetThrough(entry.Port));
@@ -112,8 +114,9 @@ namespace tests
             {
                 var entries = app.Add(9318, 2);
                 var before = entries.Select(p => p.ExternalIP).ToArray();
+                App.WaitUntil(() => App.Run(() => app.Form.btSwitchAll.Enabled));
                 app.Do(() => app.Form.btSwitchAll.PerformClick());
-                App.WaitUntil(() => entries.All(p => p.Status == Status.Success) && !entries.Select(p => p.ExternalIP).Intersect(before).Any());
+                App.WaitUntil(() => entries.All(p => p.Status == Status.Success) && entries.Select(p => p.ExternalIP).Zip(before, (now, was) => now != was).All(changed => changed));
             }
         }
 
