@@ -1,6 +1,5 @@
 using System;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -82,7 +81,7 @@ namespace tests
                 Form.numTorTimer.Value = timeout;
                 Form.btnAdd.PerformClick();
             });
-            WaitUntil(() => Entries.Count(p => p.Status != TORProcess.TORProcessStatus.Init) >= Entries.Length);
+            WaitUntil(() => Entries.All(p => p.Status != TORProcess.TORProcessStatus.Init));
             return Entries;
         }
 
