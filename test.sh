@@ -8,7 +8,7 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 dotnet build tests/tests.csproj --nologo -v q
 bash stubs/prepare.sh
-packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
+packages=$(dotnet nuget locals global-packages --list | sed -n 's/^global-packages: //p')
 cd tests/bin/Debug/net48
 status=0
 mono "$packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe" tests.dll -noshadow 2>&1 | tee test.log || status=$?
