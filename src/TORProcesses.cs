@@ -151,9 +151,16 @@ namespace TorControl
             {
                 foreach (Process pc in Process.GetProcessesByName(name))
                 {
-                    if (pc.MainModule.FileName == tool.ExecutablePath)
+                    try
                     {
-                        return pc;
+                        if (pc.MainModule.FileName == tool.ExecutablePath)
+                        {
+                            return pc;
+                        }
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        // Another user's process, or one of other bitness, isn't this tool's.
                     }
                 }
             }
@@ -229,10 +236,10 @@ namespace TorControl
                             process.Proxy.Stop(process.Settings.ExtractedToolsDirectory);
                             process.Status = TORProcess.TORProcessStatus.Deleted;
                             // The calling thread blocks for one second before the entry is removed
-                            // from the list.
+                            // from the list on the UI thread, which walks and changes it too.
                             Thread.Sleep(1000);
                             log.Info($"Deleting process 127.0.0.1:{process.Port} is finished");
-                            processes.Remove(process);
+                            form.Invoke(new Action(() => processes.Remove(process)));
                             return true;
                         }
                     }
@@ -266,6 +273,7 @@ namespace TorControl
                     process.Status = TORProcess.TORProcessStatus.SwitchingIP;
                     UpdateList();
                     process.TokenSource = new CancellationTokenSource();
+                    process.Token = process.TokenSource.Token;
                     Task.Factory.StartNew(() =>
                     {
                         // Requests go through this entry's Privoxy port, so the address service
@@ -410,6 +418,7 @@ namespace TorControl
                 // Only the list is refreshed; the buttons keep their state while switching.
                 UpdateList(true);
                 process.TokenSource = new CancellationTokenSource();
+                process.Token = process.TokenSource.Token;
                 try
                 {
                     var handler = new HttpClientHandler
@@ -783,7 +792,7 @@ namespace TorControl
                                         UpdateList();
                                     }
                                     log.Error($"Couldn't connect to Tor for http://localhost:{torSettings.PrivoxySettings.Port}");
-                                    break;
+                                    return false;
                                 }
                             }
                             if (!token.IsCancellationRequested)

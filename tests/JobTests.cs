@@ -141,6 +141,52 @@ namespace tests
         }
 
         [Fact]
+        public void DeleteWhileStartingRemovesTheProxyOnlyOnceTheWindowIsDoneWithTheList()
+        {
+            Environment.SetEnvironmentVariable("TOR_STUB_STEP_MS", "2000");
+            try
+            {
+                using (var app = new App())
+                {
+                    App.WaitUntil(() => App.Run(() => app.Form.btnAdd.Enabled));
+                    app.Do(() =>
+                    {
+                        app.Form.numStartPort.Value = 10018;
+                        app.Form.numAddNewProc.Value = 1;
+                        app.Form.btnAdd.PerformClick();
+                    });
+                    var entry = app.Entries.Single();
+                    App.WaitUntil(() => App.Run(() => entry.TorLog.lbLog.Items.Count > 0));
+                    app.Do(() =>
+                    {
+                        app.Form.lbProcesses.SelectedItem = entry;
+                        app.Form.btDelete.PerformClick();
+                    });
+                    // A pool task finishes the delete: it stops the proxy and then removes the
+                    // entry while the window's thread walks the list.
+                    App.WaitUntil(() => entry.Status == Status.Deleted);
+                    app.Do(() =>
+                    {
+                        var watch = Stopwatch.StartNew();
+                        foreach (var listed in (BindingSource)app.Form.lbProcesses.DataSource)
+                        {
+                            while (watch.ElapsedMilliseconds < 3000)
+                            {
+                                System.Threading.Thread.Sleep(100);
+                            }
+                        }
+                    });
+                    App.WaitUntil(() => app.Entries.Length == 0);
+                    Assert.False(Running(entry.Proxy.Tor.ExecutablePath));
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TOR_STUB_STEP_MS", null);
+            }
+        }
+
+        [Fact]
         public void DeleteAllStopsAndRemovesEveryProxy()
         {
             using (var app = new App())
