@@ -41,7 +41,7 @@ namespace TorControl
         /// Bound to the list box; ResetBindings in UpdateList pushes list changes to it.
         /// </summary>
         readonly BindingSource bs = new BindingSource();
-        readonly object llock = new object();
+        readonly object startLock = new object();
 
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         public TORProcesses(Form1 form)
@@ -69,11 +69,11 @@ namespace TorControl
             {
                 pc.Kill();
             }
-            int ps = 0;
+            int deletedCount = 0;
             // Entries in Init or SwitchingIP have background tasks still running. They are only
             // marked Deleting below, and those tasks call Delete(port) themselves when they see
             // that status. Entries already Deleting are left alone.
-            List<TORProcess> ok = processes
+            List<TORProcess> processesToStop = processes
                 .Where(p => p.Status != TORProcess.TORProcessStatus.Init &&
                 p.Status != TORProcess.TORProcessStatus.Deleting && p.Status != TORProcess.TORProcessStatus.SwitchingIP)
                 .ToList();
@@ -84,7 +84,7 @@ namespace TorControl
             {
                 process.Status = TORProcess.TORProcessStatus.Deleting;
             }
-            foreach (var process in ok)
+            foreach (var process in processesToStop)
             {
                 process.Status = TORProcess.TORProcessStatus.Deleting;
                 // An entry without a Proxy stays marked Deleting and is not removed here.
@@ -110,7 +110,7 @@ namespace TorControl
                         process.TokenSource.Cancel();
                         process.Proxy.Stop(process.Settings.ExtractedToolsDirectory);
                         process.Status = TORProcess.TORProcessStatus.Deleted;
-                        ps++;
+                        deletedCount++;
                     }
                     catch (Exception ex) {
                         CriticalLogger.Error(ex);
@@ -122,9 +122,9 @@ namespace TorControl
             }
             if (processes.Count > 0)
             {
-                if (ps > 0)
+                if (deletedCount > 0)
                 {
-                    log.Info($"Deleting {ps} processes is finished");
+                    log.Info($"Deleting {deletedCount} processes is finished");
                 }
             }
             // Only entries that reached Deleted are removed. Error entries and those handed off to
@@ -912,7 +912,7 @@ namespace TorControl
                                 // across all processes, including those from separate AddProcesses
                                 // calls. Extraction before it and the checks after it run in
                                 // parallel.
-                                lock (llock)
+                                lock (startLock)
                                 {
                                     StartProcess(tpProcess.Proxy.ProxySettings, appSettings, tpProcess.Proxy, tpProcess).GetAwaiter().GetResult();
                                 }
