@@ -19,7 +19,7 @@ namespace TorControl
       }
       catch
       {
-        // nothing to do, this is a kind of terminyl point
+        // nothing to do, this is a kind of terminal point
       }
     }
   }
